@@ -1,0 +1,17 @@
+/*
+ * Enumeration of the application's main navigation tabs.
+ */
+using EnigmaSuite.Services;
+
+namespace EnigmaSuite.Models;
+
+public enum NavigationTab
+{
+    Remote,
+    TimersAndMovies,
+    Channels,
+    SettingsSync,
+    Bootlogo,
+    BoxManager,
+    Support
+}
