@@ -198,7 +198,7 @@ namespace EnigmaSuite
             }
             else
             {
-                await EnigmaSuiteState.Instance.AutoDiscoverBoxesAsync(manualTrigger: true);
+                await EnigmaSuiteState.Instance.AutoDiscoverBoxesAsync(showFeedback: true);
             }
         }
 

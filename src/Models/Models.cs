@@ -1,50 +1,12 @@
 /*
- * Plain data classes and enums for receivers, their tuners, programme guide rows, notices,
- * favourites, subtitles, stream details and file browser entries. EnigmaBox is the type the state
- * class saves as a JSON list and updates from network queries, and its BaseUrl and StreamUrl build
- * HTTP addresses from Ip and Port. Most string properties default to empty text rather than null,
- * while StreamInfo leaves values a stream may not report as nullable.
+ * Plain data classes and enums for programme guide rows, services, notices, favourites,
+ * subtitles, box locations, stream details and file browser entries. Most string properties
+ * default to empty text rather than null, while StreamInfo leaves values a stream may not report
+ * as nullable.
  */
 using System.Text.Json.Serialization;
 
 namespace EnigmaSuite.Models;
-
-public class EnigmaBox
-{
-    /// <summary>
-    /// Each new object gets a new Guid, and the state class matches boxes by this key. When the
-    /// JSON holds an Id, deserializing overwrites the generated one with the stored Id.
-    /// </summary>
-    public Guid Id { get; set; } = Guid.NewGuid();
-    public string Name { get; set; } = "New Box";
-    public string Ip { get; set; } = "192.168.1.50";
-    public int Port { get; set; } = 80;
-    public bool IsOnline { get; set; } = false;
-    public string Model { get; set; } = "Unknown";
-    public string Distro { get; set; } = "OpenATV";
-    public List<TunerInfo> Tuners { get; set; } = new();
-    public bool IsMatrix { get; set; } = false;
-
-    public string BaseUrl => $"http://{Ip}:{Port}";
-    
-    public string StreamUrl(string sRef)
-    {
-        string encodedRef = Uri.EscapeDataString(sRef);
-        return Port == 80
-            ? $"http://{Ip}:8001/{encodedRef}"
-            : $"http://{Ip}:{Port}/{encodedRef}";
-    }
-}
-
-public class TunerInfo
-{
-    public int Id { get; set; }
-    public string Name { get; set; } = "Tuner A";
-    public string Type { get; set; } = "Satellite"; // Satellite, Terrestrial, Cable
-    public double Signal { get; set; } = 0;
-    public double Snr { get; set; } = 0;
-    public double Ber { get; set; } = 0;
-}
 
 public class EpgEntry
 {
@@ -107,15 +69,6 @@ public class BoxLocation
     public string Name { get; set; } = "";
     public string IpAddress { get; set; } = "192.168.1.50";
     public bool IsOnline { get; set; } = false;
-}
-
-public enum NavigationTab
-{
-    Remote,
-    Epg,
-    Files,
-    Recordings,
-    Settings
 }
 
 public class StreamInfo

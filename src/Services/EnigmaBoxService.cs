@@ -151,12 +151,12 @@ namespace EnigmaSuite.Services
 
                                 // The type is upper-cased, so matching ignores case, and checks
                                 // run C, then S, then T. A type mentioning several standards takes
-                                // the first hit: "dvb-t2/c" becomes DVB_C, "DVB-S2" becomes DVB_S,
-                                // and anything else stays Other.
-                                TunerFamily family = TunerFamily.Other;
-                                if (tType.ToUpperInvariant().Contains("DVB-C")) family = TunerFamily.DVB_C;
-                                else if (tType.ToUpperInvariant().Contains("DVB-S")) family = TunerFamily.DVB_S;
-                                else if (tType.ToUpperInvariant().Contains("DVB-T")) family = TunerFamily.DVB_T;
+                                // the first hit: "dvb-t2/c" becomes Cable, "DVB-S2" becomes
+                                // Satellite, and anything else stays Unknown.
+                                TunerFamily family = TunerFamily.Unknown;
+                                if (tType.ToUpperInvariant().Contains("DVB-C")) family = TunerFamily.Cable;
+                                else if (tType.ToUpperInvariant().Contains("DVB-S")) family = TunerFamily.Satellite;
+                                else if (tType.ToUpperInvariant().Contains("DVB-T")) family = TunerFamily.Terrestrial;
 
                                 tunersList.Add(new TunerInfo { Index = tIdx, Name = tName, Type = tType, Family = family });
                                 tIdx++;

@@ -536,7 +536,7 @@ public class EnigmaSuiteState : INotifyPropertyChanged
             var existing = Boxes.FirstOrDefault(b => b.Id == box.Id);
             if (existing != null)
             {
-                existing.IsOnline = info.IsOnline;
+                existing.IsOnline = info.IsValid;
                 if (!string.IsNullOrEmpty(info.Model)) existing.Model = info.Model;
                 if (!string.IsNullOrEmpty(info.Distro)) existing.Distro = info.Distro;
                 if (info.Tuners.Count > 0) existing.Tuners = info.Tuners;

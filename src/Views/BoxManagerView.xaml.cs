@@ -304,7 +304,7 @@ public partial class BoxManagerView : UserControl
     private async void Discover_Click(object sender, RoutedEventArgs e)
     {
         DiscoverButton.IsEnabled = false;
-        await EnigmaSuiteState.Instance.AutoDiscoverBoxesAsync(showToast: true);
+        await EnigmaSuiteState.Instance.AutoDiscoverBoxesAsync(showFeedback: true);
         DiscoverButton.IsEnabled = true;
     }
 
