@@ -370,6 +370,9 @@ public class EnigmaSuiteState : INotifyPropertyChanged
             File.WriteAllText(BoxesFilePath, json);
         }
         catch { }
+        // Every add, edit, delete and discovery merge ends here, so this is where the views that
+        // draw the list (the Box Manager cards) hear that it changed.
+        OnPropertyChanged(nameof(Boxes));
     }
 
     // ── Network & Box Management ─────────────────────────────────────────
