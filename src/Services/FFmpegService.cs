@@ -327,7 +327,7 @@ namespace EnigmaSuite.Services
                 // Arguments go through ArgumentList so each is quoted on its own, which keeps a
                 // source path with spaces intact. -loop 1 feeds the still image as a repeating
                 // input, -g 1 makes every frame a keyframe and -vframes 1 stops after one frame.
-                foreach (var arg in new[] { "-y", "-loop", "1", "-i", sourceImagePath, "-vf", scaleFilter, "-c:v", "mpeg2video", "-b:v", "15000k", "-minrate", "15000k", "-maxrate", "15000k", "-bufsize", "1000k", "-q:v", "1", "-g", "1", "-vframes", "1", "-f", "mpegvideo", tempMvi })
+                foreach (var arg in new[] { "-y", "-loop", "1", "-i", sourceImagePath, "-vf", scaleFilter, "-c:v", "mpeg2video", "-b:v", "15000k", "-minrate", "15000k", "-maxrate", "15000k", "-bufsize", "1000k", "-q:v", "1", "-g", "1", "-vframes", "1", "-f", "mpeg2video", tempMvi })
                 {
                     sInfo.ArgumentList.Add(arg);
                 }
