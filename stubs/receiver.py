@@ -196,7 +196,9 @@ def telnet_handler(box):
     class Handler(socketserver.StreamRequestHandler):
         def handle(self):
             self.wfile.write(b"login: ")
-            box.log("login " + self.rfile.readline().decode("utf-8", "replace").strip())
+            user = self.rfile.readline().decode("utf-8", "replace").strip()
+            box.log("login " + user)
+            self.wfile.write(user.encode("utf-8") + b"\r\n")  # the terminal's echo ends the prompt line
             for raw in self.rfile:
                 line = raw.decode("utf-8", "replace").strip()
                 if line.startswith("cat "):

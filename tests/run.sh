@@ -11,6 +11,7 @@ unshare -n bash -euo pipefail -c '
   ip link set lo up
   ip link add es-veth0 type veth peer name es-veth1
   ip addr add 10.77.0.1/24 dev es-veth0
+  ip addr add 10.77.0.2/24 dev es-veth1
   ip link set es-veth0 up
   ip link set es-veth1 up
   dotnet test tests/EnigmaSuite.Tests.csproj --no-build -nologo
