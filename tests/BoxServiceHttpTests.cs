@@ -27,8 +27,8 @@ public class BoxServiceHttpTests : IClassFixture<ReceiverStandIn>
         Assert.True(info.IsValid);
         Assert.Equal("solo4k", info.Model);
         Assert.Equal("OpenATV 7.4", info.Distro);
-        Assert.Equal(new[] { TunerFamily.Satellite, TunerFamily.Cable }, info.Tuners.Select(t => t.Family));
-        Assert.Equal(new[] { "A", "B" }, info.Tuners.Select(t => t.ShortLetter));
+        Assert.Equal(new[] { TunerFamily.Satellite, TunerFamily.Cable, TunerFamily.Cable }, info.Tuners.Select(t => t.Family));
+        Assert.Equal(new[] { "A", "B", "C" }, info.Tuners.Select(t => t.ShortLetter));
         Assert.Equal("812.4 GB vapaana (yht. 931.5 GB)", info.HddCapacity);
         Assert.Equal("3d 4:05", info.Uptime);
 

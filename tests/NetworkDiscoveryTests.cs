@@ -36,6 +36,6 @@ public class NetworkDiscoveryTests : IClassFixture<ReceiverOnTestNetwork>
         Assert.Equal("solo4k", box.Name);
         Assert.Equal("OpenATV 7.4", box.Distro);
         Assert.True(box.IsOnline);
-        Assert.Equal(new[] { TunerFamily.Satellite, TunerFamily.Cable }, box.Tuners.Select(t => t.Family));
+        Assert.Equal(new[] { TunerFamily.Satellite, TunerFamily.Cable, TunerFamily.Cable }, box.Tuners.Select(t => t.Family));
     }
 }

@@ -151,7 +151,7 @@ namespace EnigmaSuite.Services
 
                                 // The type is upper-cased, so matching ignores case, and checks
                                 // run C, then S, then T. A type mentioning several standards takes
-                                // the first hit: "dvb-t2/c" becomes Cable, "DVB-S2" becomes
+                                // the first hit: "dvb-c/t2" becomes Cable, "DVB-S2" becomes
                                 // Satellite, and anything else stays Unknown.
                                 TunerFamily family = TunerFamily.Unknown;
                                 if (tType.ToUpperInvariant().Contains("DVB-C")) family = TunerFamily.Cable;
