@@ -117,7 +117,7 @@ def web_handler(box):
         def get_api_getcurrent(self, q):
             event = box.on_air(box.current) or {}
             self.send(200, {"info": {
-                "name": box.channels[box.current], "ref": box.current,
+                "name": box.channels[box.current],
                 "title": event.get("title", ""), "description": event.get("shortdesc", ""),
                 "begin_timestamp": event.get("begin", 0), "duration": event.get("duration", 0)}})
 
@@ -145,7 +145,7 @@ def web_handler(box):
                 return
             self.send(200, {"events": [{"id": e["id"], "title": e["title"], "shortdesc": e["shortdesc"],
                                         "longdesc": e["longdesc"], "begin_timestamp": e["begin"],
-                                        "duration": e["duration"], "sref": q["sRef"]}
+                                        "duration": e["duration"]}
                                        for e in box.events.get(q["sRef"], [])]})
 
         def get_api_timerlist(self, q):
@@ -167,7 +167,7 @@ def web_handler(box):
             self.ok(found, "no such timer")
 
         def get_autotimer(self, q):
-            rules = "".join("<timer name=%s match=%s enabled=\"yes\" id=%s />\n" % (
+            rules = "".join("<timer name=%s match=%s id=%s />\n" % (
                 quoteattr(r["name"]), quoteattr(r["match"]), quoteattr(r["id"])) for r in box.autotimers)
             self.send(200, "<?xml version=\"1.0\" ?>\n<autotimer version=\"7\">\n%s</autotimer>\n" % rules, "application/xml")
 
