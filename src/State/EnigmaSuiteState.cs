@@ -490,8 +490,8 @@ public class EnigmaSuiteState : INotifyPropertyChanged
 
     /// <summary>
     /// Replaces the entry with the same Id at its index, so list order is kept. An unknown Id does
-    /// nothing and shows no notice. The active box is reassigned because the old object is no
-    /// longer in Boxes.
+    /// nothing and shows no notice. For the active box, PropertyChanged(ActiveBox) is raised and a
+    /// details query started, since the edit may hand in the same object, which the setter ignores.
     /// </summary>
     public void UpdateBox(EnigmaBox updated)
     {
@@ -502,7 +502,9 @@ public class EnigmaSuiteState : INotifyPropertyChanged
             Boxes[idx] = updated;
             if (ActiveBox?.Id == updated.Id)
             {
-                ActiveBox = updated;
+                _activeBox = updated;
+                OnPropertyChanged(nameof(ActiveBox));
+                _ = RefreshBoxDetailsAsync(updated);
             }
             SaveBoxes();
             ShowToast(LocalizationService.Instance.IsFinnish ? "Boksin tiedot päivitetty" : "Box details updated");
@@ -529,7 +531,7 @@ public class EnigmaSuiteState : INotifyPropertyChanged
     /// Boxes with the same Id, so a box deleted meanwhile is skipped. An empty model, distro or
     /// tuner list keeps the old value, while IsOnline is always overwritten. EnigmaBox raises no
     /// change events, so for the active box PropertyChanged(ActiveBox) is raised by hand to make
-    /// bindings re-read its fields.
+    /// bindings re-read its fields, only when the query changed its IsOnline, Model or Distro.
     /// </summary>
     public async Task RefreshBoxDetailsAsync(EnigmaBox box)
     {
@@ -539,12 +541,14 @@ public class EnigmaSuiteState : INotifyPropertyChanged
             var existing = Boxes.FirstOrDefault(b => b.Id == box.Id);
             if (existing != null)
             {
+                var (wasOnline, oldModel, oldDistro) = (existing.IsOnline, existing.Model, existing.Distro);
                 existing.IsOnline = info.IsValid;
                 if (!string.IsNullOrEmpty(info.Model)) existing.Model = info.Model;
                 if (!string.IsNullOrEmpty(info.Distro)) existing.Distro = info.Distro;
                 if (info.Tuners.Count > 0) existing.Tuners = info.Tuners;
                 
-                if (ActiveBox?.Id == existing.Id)
+                if (ActiveBox?.Id == existing.Id && (wasOnline != existing.IsOnline
+                    || oldModel != existing.Model || oldDistro != existing.Distro))
                 {
                     OnPropertyChanged(nameof(ActiveBox));
                 }
