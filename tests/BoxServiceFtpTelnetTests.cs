@@ -50,6 +50,9 @@ public class BoxServiceFtpTelnetTests : IClassFixture<ReceiverStandIn>, IClassFi
         var log = _box.Log().ToList();
         Assert.InRange(log.IndexOf("init 4"), 0, log.IndexOf("init 3") - 1);
         Assert.False(await _service.UploadBoxSettingsAsync(ReceiverStandIn.Silent, merged));
+
+        Assert.False(await _service.UploadBoxSettingsAsync(_telnetOnlyBox.Ip, merged));
+        Assert.Equal(new[] { "init 4", "init 3" }, _telnetOnlyBox.Log().Where(line => line.StartsWith("init")));
     }
 
     [Fact]

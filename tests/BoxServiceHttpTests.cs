@@ -63,7 +63,7 @@ public class BoxServiceHttpTests : IClassFixture<ReceiverStandIn>
         Assert.InRange(now, begin, begin + duration);
 
         Assert.False(await _service.ZapToChannelAsync(_box.Ip, "1:0:1:DEAD:0:0:0:0:0:0:"));
-        Assert.Equal("ZDF HD", (await _service.FetchNowPlayingAsync(_box.Ip)).Title);
+        Assert.Equal("ZDF HD", (await _service.FetchNowPlayingAsync(_box.Ip)).ChannelName);
     }
 
     [Fact]

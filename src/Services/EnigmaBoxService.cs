@@ -411,7 +411,7 @@ namespace EnigmaSuite.Services
             catch { return false; }
         }
 
-        public async Task<(string Title, string Description, string Genre, double BeginTimestamp, int Duration)> FetchNowPlayingAsync(string ip)
+        public async Task<(string ChannelName, string Title, string Description, double BeginTimestamp, int Duration)> FetchNowPlayingAsync(string ip)
         {
             try
             {
@@ -917,7 +917,7 @@ namespace EnigmaSuite.Services
                 // text.
                 request.ContentLength = bytes.Length;
 
-                // If the upload throws, the method returns false before "init 3" is ever sent.
+                // If the upload throws, the catch still sends "init 3" and returns false.
                 using (var reqStream = await request.GetRequestStreamAsync())
                 {
                     await reqStream.WriteAsync(bytes, 0, bytes.Length);
@@ -929,7 +929,11 @@ namespace EnigmaSuite.Services
                 // is not inspected.
                 return true;
             }
-            catch { return false; }
+            catch
+            {
+                await ExecuteTelnetCommandAsync(ip, "init 3", 23, 3000);
+                return false;
+            }
         }
 
         public async Task<bool> UploadBootlogoAsync(string ip, byte[] mviBytes, string remoteDir, string fileName)
