@@ -1,6 +1,7 @@
 /*
  * The boot logo view's conversion of a picture into an .mvi still through FFmpegService, with
- * Debian's ffmpeg placed beside the program as ffmpeg.exe, where FindFFmpeg's second step looks.
+ * Debian's ffmpeg placed beside the program as ffmpeg.exe, where FindFFmpeg's second step looks,
+ * and a custom path outside the searched folders, which a later search must keep.
  */
 using System.Diagnostics;
 using EnigmaSuite.Models;
@@ -40,6 +41,19 @@ public class FFmpegServiceTests : IDisposable
         Assert.Equal(new byte[] { 0, 0, 1, 0xB3 }, mvi.Take(4));
         Assert.Equal(1280, (mvi[4] << 4) | (mvi[5] >> 4));
         Assert.Equal(720, ((mvi[5] & 0x0F) << 8) | mvi[6]);
+    }
+
+    [Fact]
+    public void CustomPath_OutsideTheSearchedFoldersOutlastsTheSearchBeforeEachDecode()
+    {
+        string custom = Path.Combine(_dir, "ffmpeg.exe");
+        File.CreateSymbolicLink(custom, "/usr/bin/ffmpeg");
+        File.Delete(Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe"));
+
+        FFmpegService.Shared.SetCustomPath(custom);
+        FFmpegService.Shared.FindFFmpeg();
+
+        Assert.Equal(custom, FFmpegService.Shared.FFmpegPath);
     }
 
     [Fact]

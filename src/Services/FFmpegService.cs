@@ -40,8 +40,8 @@ namespace EnigmaSuite.Services
         /// Search order is process folder, application base folder, fixed install and
         /// package-manager folders, every ffmpeg.exe under the WinGet Packages tree, each directory
         /// of the process, user and machine PATH, then where.exe. The first hit ends the search; if
-        /// nothing matches, FFmpegPath is reset to null, so a call here also replaces a path set
-        /// earlier through SetCustomPath.
+        /// nothing matches, a path that still exists, such as one set through SetCustomPath, is
+        /// kept, and otherwise FFmpegPath is reset to null.
         /// </summary>
         public void FindFFmpeg()
         {
@@ -172,7 +172,7 @@ namespace EnigmaSuite.Services
             }
             catch { }
 
-            FFmpegPath = null;
+            if (!IsAvailable) FFmpegPath = null;
         }
 
         /// <summary>
