@@ -150,7 +150,14 @@ namespace EnigmaSuite.Views
             if (ext == ".mvi")
             {
                 ProcessingProgressBar.Visibility = Visibility.Visible;
-                var mviBytes = await File.ReadAllBytesAsync(path);
+                byte[] mviBytes;
+                try { mviBytes = await File.ReadAllBytesAsync(path); }
+                catch (Exception ex)
+                {
+                    ProcessingProgressBar.Visibility = Visibility.Collapsed;
+                    EnigmaSuiteState.Instance.ShowToast($"{(LocalizationService.Instance.IsFinnish ? "Kuvan lataus epäonnistui" : "Loading the file failed")}: {ex.Message}", true);
+                    return;
+                }
                 // Stored before the preview attempt, so install and save use these bytes even when
                 // FFmpeg is missing and the preview keeps the earlier picture.
                 _currentMviBytes = mviBytes;
@@ -339,7 +346,12 @@ namespace EnigmaSuite.Views
 
             if (dialog.ShowDialog() == true)
             {
-                await File.WriteAllBytesAsync(dialog.FileName, mviBytes);
+                try { await File.WriteAllBytesAsync(dialog.FileName, mviBytes); }
+                catch (Exception ex)
+                {
+                    EnigmaSuiteState.Instance.ShowToast($"{(LocalizationService.Instance.IsFinnish ? "Tallennus epäonnistui" : "Saving failed")}: {ex.Message}", true);
+                    return;
+                }
                 EnigmaSuiteState.Instance.ShowToast("MVI-tiedosto tallennettu onnistuneesti!", false);
             }
         }
