@@ -35,6 +35,10 @@ namespace EnigmaSuite.Views
         /// </summary>
         private Dictionary<string, string> _sourceSettings = new(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, string> _targetSettings = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Id of the box whose fetch filled _targetSettings; Sync refuses any other target.
+        /// </summary>
+        private Guid? _targetSettingsBoxId;
 
         /// <summary>
         /// Full diff built by BuildDiff. The filtered collection is the grid's ItemsSource and is
@@ -131,8 +135,9 @@ namespace EnigmaSuite.Views
             // Fetch target
             if (!_targetBox.Ip.StartsWith("package://"))
             {
-                var tgtSett = await EnigmaBoxService.Shared.FetchBoxSettingsAsync(_targetBox.Ip);
-                if (tgtSett != null) _targetSettings = tgtSett;
+                var fetchedBox = _targetBox;
+                var tgtSett = await EnigmaBoxService.Shared.FetchBoxSettingsAsync(fetchedBox.Ip);
+                if (tgtSett != null) { _targetSettings = tgtSett; _targetSettingsBoxId = fetchedBox.Id; }
             }
 
             BuildDiff();
@@ -313,8 +318,9 @@ namespace EnigmaSuite.Views
         }
 
         /// <summary>
-        /// Copies only selected entries that have a source value. Before uploading, it backs up the
-        /// target's current dictionary, but only when that dictionary is non-empty. The merge
+        /// Copies only selected entries that have a source value, and only after the settings of the
+        /// box now picked as target were fetched. Before uploading, it backs up the target's
+        /// current dictionary, but only when that dictionary is non-empty. The merge
         /// starts from the target's values: target {a=1, b=2} with selected source a=5 gives {a=5,
         /// b=2}. On success, the merged map becomes the target state and the rebuilt diff shows the
         /// synced rows as equal; on failure, nothing local changes.
@@ -326,6 +332,12 @@ namespace EnigmaSuite.Views
             if (_targetBox == null)
             {
                 EnigmaSuiteState.Instance.ShowToast(fi ? "Valitse kohdeboksi" : "Select target box", isError: true);
+                return;
+            }
+
+            if (_targetSettingsBoxId != _targetBox.Id)
+            {
+                EnigmaSuiteState.Instance.ShowToast(fi ? "Nouda ensin kohdeboksin asetukset" : "Fetch the target box's settings first", isError: true);
                 return;
             }
 
