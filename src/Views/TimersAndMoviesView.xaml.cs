@@ -28,6 +28,10 @@ namespace EnigmaSuite.Views
         private List<EnigmaTimer> _timers = [];
         private List<AutoTimerRule> _autoTimers = [];
         private List<EnigmaMovie> _movies = [];
+        /// <summary>
+        /// Counts refreshes; a fetch that ends after a later refresh started drops its result.
+        /// </summary>
+        private int _refreshCount;
 
         public TimersAndMoviesView()
         {
@@ -86,6 +90,7 @@ namespace EnigmaSuite.Views
             if (LoadingProgressBar == null || EmptyPanel == null || TabTimersRadio == null || TabAutoTimersRadio == null || TabMoviesRadio == null)
                 return;
 
+            int refresh = ++_refreshCount;
             var box = EnigmaSuiteState.Instance.ActiveBox;
             if (box == null)
             {
@@ -100,28 +105,36 @@ namespace EnigmaSuite.Views
             {
                 if (TabTimersRadio.IsChecked == true)
                 {
-                    _timers = await Services.EnigmaBoxService.Shared.FetchTimersAsync(box.Ip, box.Port);
+                    var timers = await Services.EnigmaBoxService.Shared.FetchTimersAsync(box.Ip, box.Port);
+                    if (refresh != _refreshCount) return;
+                    _timers = timers;
                     FilterTimers();
                 }
                 else if (TabAutoTimersRadio.IsChecked == true)
                 {
-                    _autoTimers = await Services.EnigmaBoxService.Shared.FetchAutoTimersAsync(box.Ip, box.Port);
+                    var autoTimers = await Services.EnigmaBoxService.Shared.FetchAutoTimersAsync(box.Ip, box.Port);
+                    if (refresh != _refreshCount) return;
+                    _autoTimers = autoTimers;
                     FilterAutoTimers();
                 }
                 else if (TabMoviesRadio.IsChecked == true)
                 {
-                    _movies = await Services.EnigmaBoxService.Shared.FetchMoviesAsync(box.Ip, box.Port);
+                    var movies = await Services.EnigmaBoxService.Shared.FetchMoviesAsync(box.Ip, box.Port);
+                    if (refresh != _refreshCount) return;
+                    _movies = movies;
                     FilterMovies();
                 }
-                // This line is reached only when the fetch did not throw. It also runs if no radio
-                // is checked, in which case nothing was fetched.
+                // This line is reached only when the fetch did not throw and no later refresh
+                // overtook it. It also runs if no radio is checked, in which case nothing was
+                // fetched.
                 box.IsOnline = true;
             }
             catch (Exception ex)
             {
                 // On failure, the cached list and ItemsSource keep their earlier content under the
                 // panel. The message joins the localized host:port text with the exception
-                // message.
+                // message; a failure that a later refresh overtook shows nothing.
+                if (refresh != _refreshCount) return;
                 ShowEmpty(Services.LocalizationService.Instance.GetString("Common_NoConnection"), (Services.LocalizationService.Instance.IsFinnish ? $"Boksiin ({box.Ip}:{box.Port}) ei saatu yhteyttä.\n" : $"Could not connect to box ({box.Ip}:{box.Port}).\n") + ex.Message);
             }
             finally
