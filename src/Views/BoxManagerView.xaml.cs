@@ -342,6 +342,9 @@ public partial class BoxManagerView : UserControl
 
     private async void ExecuteCommand_Click(object sender, RoutedEventArgs e)
     {
+        // Enter and the preset buttons reach here too, so a disabled run button means a command
+        // is still running and this one is dropped.
+        if (!ExecuteCommandButton.IsEnabled) return;
         var box = EnigmaSuiteState.Instance.ActiveBox;
         // A command runs only when a box is active and marked online. Otherwise a toast tells the
         // user, in Finnish or English, to pick an online box.
