@@ -155,7 +155,7 @@ namespace EnigmaSuite.Views
                 catch (Exception ex)
                 {
                     ProcessingProgressBar.Visibility = Visibility.Collapsed;
-                    EnigmaSuiteState.Instance.ShowToast($"{(LocalizationService.Instance.IsFinnish ? "Kuvan lataus epäonnistui" : "Loading the file failed")}: {ex.Message}", true);
+                    EnigmaSuiteState.Instance.ShowToast($"{(LocalizationService.Instance.IsFinnish ? "Kuvan lataus epäonnistui" : "Loading the image failed")}: {ex.Message}", true);
                     return;
                 }
                 // Stored before the preview attempt, so install and save use these bytes even when
