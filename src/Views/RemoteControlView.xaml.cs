@@ -89,7 +89,7 @@ public partial class RemoteControlView : UserControl
         try
         {
             // 1. Query EPG & Active Channel
-            var (channelName, title, desc, startTimeOffset, durationSecs) = await EnigmaSuite.Services.EnigmaBoxService.Shared.FetchNowPlayingAsync(box.Ip);
+            var (channelName, title, desc, beginTimestamp, durationSecs) = await EnigmaSuite.Services.EnigmaBoxService.Shared.FetchNowPlayingAsync(box.Ip);
 
             CurrentChannelText.Text = string.IsNullOrEmpty(channelName) ? EnigmaSuite.Services.LocalizationService.Instance.GetString("Remote_NoActiveChannel", "") : channelName;
             CurrentTitleText.Text = string.IsNullOrEmpty(title) ? EnigmaSuite.Services.LocalizationService.Instance.GetString("Remote_NoEpgData", "") : title;
@@ -98,16 +98,16 @@ public partial class RemoteControlView : UserControl
             // Both values must be positive to draw a timeline. Example: start 1000, duration 3600,
             // now 1900 gives elapsed 900 and a fraction of 0.25; a start in the future clamps to
             // 0, and an overrun clamps to 1.
-            if (durationSecs > 0 && startTimeOffset > 0)
+            if (durationSecs > 0 && beginTimestamp > 0)
             {
                 var epochNow = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-                var elapsed = Math.Max(0, epochNow - startTimeOffset);
-                double pct = Math.Min(1.0, Math.Max(0.0, (double)elapsed / durationSecs));
+                var elapsed = Math.Max(0, epochNow - beginTimestamp);
+                double pct = Math.Min(1.0, Math.Max(0.0, elapsed / durationSecs));
                 TimelineProgress.Value = pct;
 
-                StartTimeText.Text = DateTimeOffset.FromUnixTimeSeconds((long)startTimeOffset).ToLocalTime().ToString("HH:mm");
+                StartTimeText.Text = DateTimeOffset.FromUnixTimeSeconds((long)beginTimestamp).ToLocalTime().ToString("HH:mm");
                 // End time is the start plus the duration, shown in local time.
-                EndTimeText.Text = DateTimeOffset.FromUnixTimeSeconds((long)startTimeOffset).ToLocalTime().AddSeconds(durationSecs).ToString("HH:mm");
+                EndTimeText.Text = DateTimeOffset.FromUnixTimeSeconds((long)beginTimestamp).ToLocalTime().AddSeconds(durationSecs).ToString("HH:mm");
             }
             else
             {
@@ -117,12 +117,12 @@ public partial class RemoteControlView : UserControl
             }
 
             // 2. Fetch live screenshot
-            var fakeShot = await EnigmaSuite.Services.EnigmaBoxService.Shared.GrabScreenshotAsync(box.Ip);
+            var screenshot = await EnigmaSuite.Services.EnigmaBoxService.Shared.GrabScreenshotAsync(box.Ip);
             // A null screenshot keeps the last image shown; the placeholder returns only if no
             // image was ever loaded.
-            if (fakeShot != null)
+            if (screenshot != null)
             {
-                LiveImage.Source = fakeShot;
+                LiveImage.Source = screenshot;
                 NoPreviewPanel.Visibility = Visibility.Hidden;
             }
             else
@@ -153,10 +153,10 @@ public partial class RemoteControlView : UserControl
         var box = EnigmaSuite.State.EnigmaSuiteState.Instance.ActiveBox;
         if (box == null) return;
 
-        var fakeShot = await EnigmaSuite.Services.EnigmaBoxService.Shared.GrabScreenshotAsync(box.Ip);
-        if (fakeShot != null)
+        var screenshot = await EnigmaSuite.Services.EnigmaBoxService.Shared.GrabScreenshotAsync(box.Ip);
+        if (screenshot != null)
         {
-            LiveImage.Source = fakeShot;
+            LiveImage.Source = screenshot;
             NoPreviewPanel.Visibility = Visibility.Hidden;
             EnigmaSuite.State.EnigmaSuiteState.Instance.ShowToast(EnigmaSuite.Services.LocalizationService.Instance.IsFinnish ? "Ruutukaappaus päivitetty!" : "Screenshot updated!");
         }
