@@ -163,10 +163,10 @@ namespace EnigmaSuite
             }
             else
             {
-                var is_fi = LocalizationService.Instance.IsFinnish;
+                var isFi = LocalizationService.Instance.IsFinnish;
                 ActiveBoxDot.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(239, 68, 68));
                 ActiveBoxNameTxt.Text = LocalizationService.Instance.GetString("Header_NoBoxSelected", "");
-                ActiveBoxIpTxt.Text = is_fi ? "Lisää laite Laitteiden hallinnasta" : "Add device from Box Manager";
+                ActiveBoxIpTxt.Text = isFi ? "Lisää laite Laitteiden hallinnasta" : "Add device from Box Manager";
                 ActiveBoxModelTxt.Text = string.Empty;
                 ActiveBoxModelTxt.Visibility = Visibility.Collapsed;
                 ActiveBoxComboBox.SelectedItem = null;
@@ -185,16 +185,16 @@ namespace EnigmaSuite
 
         private async void RefreshButton_Click(object sender, RoutedEventArgs e)
         {
-            var is_fi = LocalizationService.Instance.IsFinnish;
+            var isFi = LocalizationService.Instance.IsFinnish;
             var box = EnigmaSuiteState.Instance.ActiveBox;
             // With an active box its details are refreshed between two toasts, and the second
             // toast appears only if the awaited refresh does not throw. With no box, discovery
             // starts and is flagged as manual.
             if (box != null)
             {
-                EnigmaSuiteState.Instance.ShowToast(is_fi ? $"Päivitetään laitteen tila ({box.Name})..." : $"Refreshing device status ({box.Name})...", false);
+                EnigmaSuiteState.Instance.ShowToast(isFi ? $"Päivitetään laitteen tila ({box.Name})..." : $"Refreshing device status ({box.Name})...", false);
                 await EnigmaSuiteState.Instance.RefreshBoxDetailsAsync(box);
-                EnigmaSuiteState.Instance.ShowToast(is_fi ? "Tila päivitetty!" : "Status updated!", false);
+                EnigmaSuiteState.Instance.ShowToast(isFi ? "Tila päivitetty!" : "Status updated!", false);
             }
             else
             {
@@ -219,7 +219,7 @@ namespace EnigmaSuite
             // sends 2. A missing active box is reported before anything is sent.
             if (sender is MenuItem menuItem && menuItem.Tag is string tagString && int.TryParse(tagString, out int action))
             {
-                var is_fi = LocalizationService.Instance.IsFinnish;
+                var isFi = LocalizationService.Instance.IsFinnish;
                 var box = EnigmaSuiteState.Instance.ActiveBox;
                 if (box == null)
                 {
@@ -227,17 +227,17 @@ namespace EnigmaSuite
                     return;
                 }
 
-                EnigmaSuiteState.Instance.ShowToast(is_fi ? "Lähetetään virtakomento..." : "Sending power command...", false);
+                EnigmaSuiteState.Instance.ShowToast(isFi ? "Lähetetään virtakomento..." : "Sending power command...", false);
                 // The result is only a success flag, which picks either the confirmation toast or
                 // the error toast.
                 bool ok = await EnigmaSuite.Services.EnigmaBoxService.Shared.SetPowerStateAsync(box.Ip, action);
                 if (ok)
                 {
-                    EnigmaSuiteState.Instance.ShowToast(is_fi ? "Virtakomento suoritettu!" : "Power command executed!", false);
+                    EnigmaSuiteState.Instance.ShowToast(isFi ? "Virtakomento suoritettu!" : "Power command executed!", false);
                 }
                 else
                 {
-                    EnigmaSuiteState.Instance.ShowToast(is_fi ? "Virtakomento epäonnistui" : "Power command failed", true);
+                    EnigmaSuiteState.Instance.ShowToast(isFi ? "Virtakomento epäonnistui" : "Power command failed", true);
                 }
             }
         }
