@@ -63,7 +63,7 @@ namespace EnigmaSuite.Services
             };
         }
 
-        // --- EXPERT PROTOCOL HELPERS ---
+        // --- URL HELPERS ---
 
         public static string FormatUrl(string ip, int port, string pathAndQuery)
         {
@@ -74,7 +74,7 @@ namespace EnigmaSuite.Services
             return baseAddr + pathAndQuery;
         }
 
-        // --- ENHANCED TUNER AWARENESS PROBE ---
+        // --- BOX INFO PROBE ---
 
         public async Task<(bool IsValid, string Model, string Distro, List<TunerInfo> Tuners, string HddCapacity, string Uptime)> QueryBoxInfoAsync(string ip, int port = 80)
         {
@@ -849,7 +849,7 @@ namespace EnigmaSuite.Services
             catch { return false; }
         }
 
-        // --- FTP SYSTEM CONFIGS MANAGE ---
+        // --- FTP AND TELNET ---
 
         public async Task<Dictionary<string, string>> FetchBoxSettingsAsync(string ip)
         {
@@ -896,13 +896,13 @@ namespace EnigmaSuite.Services
             {
                 // Each pair becomes one "key=value" line in the dictionary's enumeration order,
                 // and the whole text is encoded as UTF-8.
-                var serializer = new System.Text.StringBuilder();
+                var settingsText = new System.Text.StringBuilder();
                 foreach (var kv in settings)
                 {
-                    serializer.AppendLine($"{kv.Key}={kv.Value}");
+                    settingsText.AppendLine($"{kv.Key}={kv.Value}");
                 }
 
-                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(serializer.ToString());
+                byte[] bytes = System.Text.Encoding.UTF8.GetBytes(settingsText.ToString());
 
                 // The steps run in a fixed order: "init 4", a 1.5 s pause, the FTP upload, a 0.5 s
                 // pause, then "init 3". Telnet replies are not checked, so a failed "init 4" still
@@ -1007,10 +1007,10 @@ namespace EnigmaSuite.Services
                     if (stream.DataAvailable)
                     {
                         int bytes = await stream.ReadAsync(buffer, 0, buffer.Length);
-                        string login = System.Text.Encoding.ASCII.GetString(buffer, 0, bytes);
-                        sb.Append(login);
+                        string banner = System.Text.Encoding.ASCII.GetString(buffer, 0, bytes);
+                        sb.Append(banner);
 
-                        if (login.Contains("login:", StringComparison.OrdinalIgnoreCase))
+                        if (banner.Contains("login:", StringComparison.OrdinalIgnoreCase))
                         {
                             byte[] rootUser = System.Text.Encoding.ASCII.GetBytes("root\n");
                             await stream.WriteAsync(rootUser, 0, rootUser.Length);
