@@ -15,7 +15,7 @@ public class BooleanToVisibilityConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // Null or non-bool values count as false, so they collapse unless Invert is set.
-        bool b = value is bool && (bool)value;
+        bool b = value is bool flag && flag;
         if (Invert) b = !b;
         return b ? Visibility.Visible : Visibility.Collapsed;
     }

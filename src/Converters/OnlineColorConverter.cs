@@ -14,7 +14,7 @@ public class OnlineColorConverter : IValueConverter
     {
         // Only true picks the first colour; false, null and non-bool values get the second. A new
         // brush is made on every call.
-        bool b = value is bool && (bool)value;
+        bool b = value is bool flag && flag;
         return new SolidColorBrush(b ? Color.FromRgb(34, 197, 94) : Color.FromRgb(239, 68, 68));
     }
 

@@ -22,9 +22,7 @@ public class EPGEvent
         get
         {
             // The cast drops fractional seconds, so 90.7 is read as 90 seconds past the epoch.
-            var dt = DateTimeOffset.FromUnixTimeSeconds((long)BeginTimestamp);
-            dt = dt.ToLocalTime();
-            return dt.DateTime;
+            return DateTimeOffset.FromUnixTimeSeconds((long)BeginTimestamp).ToLocalTime().DateTime;
         }
         set { }
     }

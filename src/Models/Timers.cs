@@ -31,9 +31,7 @@ public class EnigmaTimer
     {
         get
         {
-            var dt = DateTimeOffset.FromUnixTimeSeconds((long)Begin);
-            dt = dt.ToLocalTime();
-            return dt.DateTime;
+            return DateTimeOffset.FromUnixTimeSeconds((long)Begin).ToLocalTime().DateTime;
         }
         set { }
     }
@@ -42,9 +40,7 @@ public class EnigmaTimer
     {
         get
         {
-            var dt = DateTimeOffset.FromUnixTimeSeconds((long)End);
-            dt = dt.ToLocalTime();
-            return dt.DateTime;
+            return DateTimeOffset.FromUnixTimeSeconds((long)End).ToLocalTime().DateTime;
         }
         set { }
     }
@@ -72,9 +68,7 @@ public class EnigmaMovie
     {
         get
         {
-            var dt = DateTimeOffset.FromUnixTimeSeconds((long)Time);
-            dt = dt.ToLocalTime();
-            return dt.DateTime;
+            return DateTimeOffset.FromUnixTimeSeconds((long)Time).ToLocalTime().DateTime;
         }
         set { }
     }

@@ -208,7 +208,7 @@ namespace EnigmaSuite.Services
         public EnigmaBox CreateVirtualBox(ExtractedPackageInfo package)
         {
             // Create a logical local EnigmaBox representing the package
-            var box = new EnigmaBox
+            return new EnigmaBox
             {
                 Name = package.BoxName,
                 Ip = "package://" + Path.GetFileName(package.SourceFilePath),
@@ -218,7 +218,6 @@ namespace EnigmaSuite.Services
                 Distro = package.DistroName,
                 Tuners = package.Tuners
             };
-            return box;
         }
 
         #region Helpers
